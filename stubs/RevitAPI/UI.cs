@@ -81,3 +81,50 @@ namespace Autodesk.Revit.UI.Selection
         public ICollection<ElementId> GetElementIds() => elementIds.ToList();
     }
 }
+
+namespace Autodesk.Revit.UI
+{
+    public enum Result
+    {
+        Failed = -1,
+        Succeeded = 0
+    }
+
+    /// <summary>What Revit hands an external application at startup and shutdown.</summary>
+    public class UIControlledApplication;
+
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
+    }
+
+    public class ExternalCommandData(UIApplication application)
+    {
+        public UIApplication Application => application;
+    }
+
+    public interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public class ElementSet;
+}
+
+namespace Autodesk.Revit.Attributes
+{
+    public enum TransactionMode
+    {
+        Manual
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class TransactionAttribute(TransactionMode mode) : Attribute
+    {
+        public TransactionMode Mode => mode;
+    }
+}
