@@ -28,7 +28,7 @@ internal class DefaultMuidProvider : IMuidProvider
             wmicExe = @"C:\Windows\System32\WMIC.exe";
         }
 
-        var p = new Process()
+        using var p = new Process()
         {
             StartInfo = new ProcessStartInfo()
             {
@@ -39,7 +39,15 @@ internal class DefaultMuidProvider : IMuidProvider
                 CreateNoWindow = true
             }
         };
-        p.Start();
+        try
+        {
+            p.Start();
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            // Where WMIC can't be started, as on Windows versions without it, the fallback is returned.
+            return muid;
+        }
         // To avoid deadlocks, read the output stream first and then wait.
         var output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();

@@ -82,12 +82,13 @@ internal class IsolateElementsTask : IIsolateElementsTask
                         activeView.DisableTemporaryViewMode(temporaryViewMode);
                     }
 
-                    // A failure here is swallowed and the transaction is still committed, and the
-                    // ids are returned as if they had been isolated.
+                    // A failure here is thrown on: the transaction is rolled back when disposed
+                    // uncommitted, and the task reports the failure.
                     activeView.IsolateElementsTemporary(toIsolate);
                 }
                 catch (System.Exception)
                 {
+                    throw;
                 }
 
                 t.Commit();

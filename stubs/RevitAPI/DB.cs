@@ -85,6 +85,8 @@ public class View : Element
     public void IsolateElementsTemporary(ICollection<ElementId> elementIds)
     {
         document.CheckModifiable();
+        if (!((bool?)data["canUseTemporaryVisibilityModes"] ?? true))
+            throw new InvalidOperationException("The view does not support temporary visibility modes.");
         isolated = elementIds.Where(id => isolated?.Contains(id) ?? true).ToHashSet();
     }
 }

@@ -79,5 +79,16 @@ public class StartTests
         }
 
         Assert.Equal(expected, new DefaultMuidProvider().GetMuid());
+
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Directory.CreateTempSubdirectory().FullName);
+        try
+        {
+            Assert.Equal("something-went-wrong", new DefaultMuidProvider().GetMuid());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
     }
 }

@@ -142,6 +142,15 @@ public class TasksTests
         result = await task.IsolateElements([3]);
         Assert.Equal([3], (IEnumerable<int>)result.Result!);
         Assert.Equal([3], Shown());
+
+        var model = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "model.json")));
+        model["elements"]![0]!["canUseTemporaryVisibilityModes"] = false;
+        var schedule = Path.Combine(settingsPath, "schedule.json");
+        File.WriteAllText(schedule, model.ToString());
+        app.OpenAndActivateDocument(schedule);
+        result = await task.IsolateElements([1]);
+        Assert.False(result.Success);
+        Assert.Equal("The view does not support temporary visibility modes.", result.Error);
     }
 
     [Fact]
