@@ -72,25 +72,17 @@ internal class IsolateElementsTask : IIsolateElementsTask
             using (var t = new Autodesk.Revit.DB.Transaction(revitDoc, "Isolate Elements"))
             {
                 t.Start();
-                try
+                // Any existing temporary hide or isolate is cleared first, so the new
+                // isolation replaces it rather than combining with it.
+                if (activeView.IsTemporaryHideIsolateActive())
                 {
-                    // Any existing temporary hide or isolate is cleared first, so the new
-                    // isolation replaces it rather than combining with it.
-                    if (activeView.IsTemporaryHideIsolateActive())
-                    {
-                        var temporaryViewMode = Autodesk.Revit.DB.TemporaryViewMode.TemporaryHideIsolate;
-                        activeView.DisableTemporaryViewMode(temporaryViewMode);
-                    }
-
-                    // A failure here is thrown on: the transaction is rolled back when disposed
-                    // uncommitted, and the task reports the failure.
-                    activeView.IsolateElementsTemporary(toIsolate);
-                }
-                catch (System.Exception)
-                {
-                    throw;
+                    var temporaryViewMode = Autodesk.Revit.DB.TemporaryViewMode.TemporaryHideIsolate;
+                    activeView.DisableTemporaryViewMode(temporaryViewMode);
                 }
 
+                // A failure here is thrown on: the transaction is rolled back when disposed
+                // uncommitted, and the task reports the failure.
+                activeView.IsolateElementsTemporary(toIsolate);
                 t.Commit();
             }
 
